@@ -7,9 +7,9 @@ namespace AutomaticHekControl
 {
     public class AvahiServicePublisher : BackgroundService
     {
-        private readonly ILogger<GateLockMonitor> logger;
+        private readonly ILogger<AvahiServicePublisher> logger;
 
-        public AvahiServicePublisher(ILogger<GateLockMonitor> logger)
+        public AvahiServicePublisher(ILogger<AvahiServicePublisher> logger)
         {
             this.logger = logger;
         }
