@@ -6,6 +6,9 @@ public class LedController : BackgroundService
 
     private readonly HekContext hekContext;
 
+    // Held while a pattern is swapped and while the loop moves the index on, so neither undoes the other.
+    private readonly object patternLock = new();
+
     public LedController(ILogger<LedController> logger, HekContext hekContext)
     {
         this.logger = logger;
@@ -43,8 +46,11 @@ public class LedController : BackgroundService
     {
         // The index is reset before the pattern is swapped, so the loop starts the new pattern
         // from its first on-time.
-        NextMiddleLedPatternIndex = 0;
-        MiddleLedPattern = pattern;
+        lock (patternLock)
+        {
+            NextMiddleLedPatternIndex = 0;
+            MiddleLedPattern = pattern;
+        }
     }
 
     public void SetDefaultLedBlinkPattern(int nrOfBlinks, int onDuration = 100, int offDuration = 250, int pauseDuration = 1_000)
@@ -72,8 +78,11 @@ public class LedController : BackgroundService
 
     public void SetDefaultLedPattern(int[] pattern)
     {
-        NextDefaultLedPatternIndex = 0;
-        DefaultLedPattern = pattern;
+        lock (patternLock)
+        {
+            NextDefaultLedPatternIndex = 0;
+            DefaultLedPattern = pattern;
+        }
     }
 
     public void SetAlternateLedBlinkPattern(int nrOfBlinks, int onDuration = 100, int offDuration = 250, int pauseDuration = 1_000)
@@ -101,8 +110,11 @@ public class LedController : BackgroundService
 
     public void SetAlternateLedPattern(int[] pattern)
     {
-        NextAlternateLedPatternIndex = 0;
-        AlternateLedPattern = pattern;
+        lock (patternLock)
+        {
+            NextAlternateLedPatternIndex = 0;
+            AlternateLedPattern = pattern;
+        }
     }
 
     public int NextMiddleLedPatternIndex { get; private set; }
@@ -154,8 +166,7 @@ public class LedController : BackgroundService
                 continue;
             }
 
-            // Wrapping here also covers a shorter pattern being swapped in while the index still
-            // points past its end.
+            // Wrapping here starts the pattern again after its last step.
             if (nextLedPatternIndex >= ledPattern!.Length)
             {
                 nextLedPatternIndex = 0;
@@ -169,8 +180,15 @@ public class LedController : BackgroundService
             // cancellation.
             await Task.Delay(ledPattern![nextLedPatternIndex], stoppingToken);
 
-            nextLedPatternIndex++;
-            nextLedPatternIndexProp!.SetValue(this, nextLedPatternIndex);
+            // A pattern swapped in during the delay keeps the index its setter reset.
+            lock (patternLock)
+            {
+                if (ledPatternProp!.GetValue(this) == ledPattern)
+                {
+                    nextLedPatternIndex++;
+                    nextLedPatternIndexProp!.SetValue(this, nextLedPatternIndex);
+                }
+            }
         }
     }
 }

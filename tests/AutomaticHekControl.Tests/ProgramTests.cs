@@ -111,6 +111,18 @@ public class ProgramTests : IClassFixture<HekFactory>
         });
         leds.SetMiddleLedOff();
         await Eventually(() => Read("Middle") == "0");
+
+        // A pattern set while the loop waits out a step starts from its own first on-time.
+        leds.SetMiddleLedPattern(new[] { 1000, 1000 });
+        await Eventually(() => Read("Middle") == "1");
+        leds.SetMiddleLedPattern(new[] { 10_000, 500 });
+        seen.Clear();
+        for (var i = 0; i < 30; i++)
+        {
+            seen.Add(Read("Middle"));
+            await Task.Delay(50);
+        }
+        Assert.DoesNotContain("0", seen);
     }
 
     [Fact]
