@@ -167,7 +167,7 @@ public class LedController : BackgroundService
             }
 
             // Wrapping here starts the pattern again after its last step.
-            if (nextLedPatternIndex >= ledPattern!.Length)
+            if (nextLedPatternIndex >= ledPattern.Length)
             {
                 nextLedPatternIndex = 0;
             }
@@ -178,15 +178,15 @@ public class LedController : BackgroundService
 
             // A negative duration other than -1 makes Task.Delay throw, and -1 waits until
             // cancellation.
-            await Task.Delay(ledPattern![nextLedPatternIndex], stoppingToken);
+            await Task.Delay(ledPattern[nextLedPatternIndex], stoppingToken);
 
             // A pattern swapped in during the delay keeps the index its setter reset.
             lock (patternLock)
             {
-                if (ledPatternProp!.GetValue(this) == ledPattern)
+                if (ledPatternProp.GetValue(this) == ledPattern)
                 {
                     nextLedPatternIndex++;
-                    nextLedPatternIndexProp!.SetValue(this, nextLedPatternIndex);
+                    nextLedPatternIndexProp.SetValue(this, nextLedPatternIndex);
                 }
             }
         }
